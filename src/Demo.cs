@@ -193,7 +193,7 @@ namespace Syvidor.Daltavia.Stubble
             Debug("Disposing demo...");
 
             GC.Collect();
-            GC.WaitForFullGCComplete();
+            GC.WaitForPendingFinalizers();
 
             _archive?.Dispose();
             _archive = null;
@@ -338,7 +338,7 @@ namespace Syvidor.Daltavia.Stubble
         {
             // Moonsharp does not allow us to get the originating path for a Lua call
             // so we have to switch to the script folder before running Moonsharp.
-            var streamerDirectory = Path.GetDirectoryName(_scriptPath);
+            var streamerDirectory = Path.GetDirectoryName(Path.GetFullPath(_scriptPath));
             Directory.SetCurrentDirectory(streamerDirectory);
         }
 
@@ -459,7 +459,7 @@ namespace Syvidor.Daltavia.Stubble
 
             scriptManager.PrepareToManageScriptState(_stubbleScriptLoaderModulePaths, _scriptLoader);
 
-            var fileContent = GetStream("stubble_dump.lua").ReadAllTextAndDispose();
+            var fileContent = GetStream(_archive == null ? Path.GetFileName(_scriptPath) : "stubble_dump.lua").ReadAllTextAndDispose();
 
             scriptManager.AcceptNewCode(fileContent);
 

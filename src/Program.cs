@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace Syvidor.Daltavia.Stubble
 {
@@ -11,6 +12,17 @@ namespace Syvidor.Daltavia.Stubble
         /// </summary>
         [STAThread]
         static int Main(string[] args)
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
+            return Run(args);
+        }
+
+        /// <summary>
+        /// Kept out of Main, so the libraries Demo needs are resolved only after the handler above
+        /// is registered.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static int Run(string[] args)
         {
             // This handler only writes to the console and does not keep the process alive.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
