@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -117,6 +118,41 @@ end");
             Assert.Contains("start true paused false tool false", log);
             Assert.Contains("viewport 800x600 key true", log);
             Assert.Contains("beat 10 lerp (1,2,3)", log);
+        }
+
+        [Fact]
+        public void TimeFollowsTheSoundtrackAndPausesWithIt()
+        {
+            var dir = PlayerProcess.NewFolder("music.lua", @"
+stubble = { load_resource_and_render_loader = function() print('loaded ' .. tostring(platform:load_soundtrack('music.wav'))); return false end }
+function run_frame()
+    platform:set_time_s(0.5)
+    local moved = platform:get_time_s()
+    platform:set_time_s(10)
+    platform.is_paused = true
+    local paused = platform:get_time_s()
+    for i = 1, 100000 do end
+    print('moved ' .. tostring(moved >= 0.5 and moved < 0.6) .. ' end ' .. tostring(paused < 1) .. ' held ' .. tostring(paused == platform:get_time_s()))
+    return false
+end");
+            // One second of silent 8 kHz 8-bit mono PCM.
+            using (var w = new BinaryWriter(File.Create(Path.Combine(dir, "music.wav"))))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF"));
+                w.Write(36 + 8000);
+                w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                foreach (var value in new[] { 16, 0x10001, 8000, 8000, 0x80001 })
+                    w.Write(value);
+                w.Write(Encoding.ASCII.GetBytes("data"));
+                w.Write(8000);
+                w.Write(Enumerable.Repeat((byte)128, 8000).ToArray());
+            }
+
+            var (exitCode, log) = PlayerProcess.Run(dir, "-s", "-w", "-dbg", "music.lua");
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("loaded true", log);
+            Assert.Contains("moved true end true held true", log);
         }
 
         [Fact]

@@ -15,43 +15,48 @@ namespace Syvidor.Daltavia.Stubble.Tests
     /// </summary>
     public class LaunchDialogTests
     {
+        /// <summary>
+        /// Runs the player's Main in its own domain, where the player is the entry assembly as
+        /// when a user starts it, and cancels the dialog once shown.
+        /// </summary>
         [Fact]
         public void ShowsTheLaunchSettingsAndCancelEndsWithoutAWindow()
         {
             var dir = PlayerProcess.NewFolder("demo.lua", "", "launcher.txt", "LaunchButtonText = Go\n");
             using (var bitmap = new Bitmap(5, 3))
                 bitmap.Save(Path.Combine(dir, "splash.png"), ImageFormat.Png);
-            string button = null, resolutions = null;
-            Size? splash = null;
-            bool? fullscreen = null;
             var previousDirectory = Environment.CurrentDirectory;
+            var domain = AppDomain.CreateDomain("player", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                var code = WhileShown(dialog =>
-                {
-                    button = dialog.AcceptButton is Button launch ? launch.Text : null;
-                    splash = Find<PictureBox>(dialog).Single().Image.Size;
-                    fullscreen = Find<CheckBox>(dialog).Single().Checked;
-                    resolutions = string.Join(", ", Find<ComboBox>(dialog).Last().Items.Cast<string>().Take(2));
-                    ((Button)dialog.CancelButton).PerformClick();
-                }, () =>
-                {
-                    using (var demo = new Demo())
-                        return demo.Init(new[] { "-w", "-dim", "800", "600", Path.Combine(dir, "demo.lua") }) ? demo.Run() : -1;
-                });
+                domain.DoCallBack(CancelOnceShown);
+                var code = domain.ExecuteAssembly(PlayerProcess.ExePath, new[] { "-w", "-dim", "800", "600", Path.Combine(dir, "demo.lua") });
+                domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("open", Application.OpenForms.Cast<Form>().Count(form => form.Visible)));
 
                 var screen = Screen.PrimaryScreen.Bounds.Size;
                 Assert.Equal(0, code);
-                Assert.Equal("Go", button);
-                Assert.Equal(new Size(5, 3), splash);
-                Assert.False(fullscreen);
-                Assert.Equal($"800 x 600, {screen.Width} x {screen.Height}", resolutions);
-                Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), form => form.Visible);
+                Assert.Equal($"Go, {{Width=5, Height=3}}, False, 800 x 600, {screen.Width} x {screen.Height}", domain.GetData("seen"));
+                Assert.Equal(0, domain.GetData("open"));
             }
             finally
             {
+                AppDomain.Unload(domain);
                 Environment.CurrentDirectory = previousDirectory;
             }
+        }
+
+        static void CancelOnceShown()
+        {
+            OnceShown(dialog =>
+            {
+                AppDomain.CurrentDomain.SetData("seen", string.Join(", ", new object[]
+                {
+                    dialog.AcceptButton is Button launch ? launch.Text : null,
+                    Find<PictureBox>(dialog).Single().Image.Size,
+                    Find<CheckBox>(dialog).Single().Checked,
+                }.Concat(Find<ComboBox>(dialog).Last().Items.Cast<string>().Take(2))));
+                ((Button)dialog.CancelButton).PerformClick();
+            });
         }
 
         [Fact]
@@ -73,7 +78,8 @@ namespace Syvidor.Daltavia.Stubble.Tests
             string refilled = null;
             bool? ticked = null;
 
-            var launched = WhileShown(dialog =>
+            bool? launched;
+            using (OnceShown(dialog =>
             {
                 var combos = Find<ComboBox>(dialog).ToList();
                 combos[0].SelectedIndex = 1;
@@ -83,7 +89,8 @@ namespace Syvidor.Daltavia.Stubble.Tests
                 ticked = fullscreen.Checked;
                 fullscreen.Checked = false;
                 ((Button)dialog.AcceptButton).PerformClick();
-            }, () => new LaunchDialog { DataContext = model }.ShowDialog());
+            }))
+                launched = new LaunchDialog { DataContext = model }.ShowDialog();
 
             Assert.True(launched);
             Assert.Equal("800 x 600, 400 x 300", refilled);
@@ -91,7 +98,8 @@ namespace Syvidor.Daltavia.Stubble.Tests
             Assert.Equal(new Size(400, 300), model.SelectedResolution);
             Assert.True(ticked);
             Assert.False(model.Fullscreen);
-            Assert.False(WhileShown(dialog => dialog.Close(), () => new LaunchDialog { DataContext = model }.ShowDialog()));
+            using (OnceShown(dialog => dialog.Close()))
+                Assert.False(new LaunchDialog { DataContext = model }.ShowDialog());
         }
 
         /// <summary>
@@ -108,24 +116,22 @@ namespace Syvidor.Daltavia.Stubble.Tests
         }
 
         /// <summary>
-        /// Runs show; once a LaunchDialog is open, act gets it on the UI loop.
+        /// A started timer that hands the first visible LaunchDialog to act on the UI loop.
         /// </summary>
-        static T WhileShown<T>(Action<LaunchDialog> act, Func<T> show)
+        static Timer OnceShown(Action<LaunchDialog> act)
         {
-            using (var timer = new Timer { Interval = 100 })
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
             {
-                timer.Tick += (s, e) =>
+                var dialog = Application.OpenForms.OfType<LaunchDialog>().FirstOrDefault(form => form.Visible);
+                if (dialog != null)
                 {
-                    var dialog = Application.OpenForms.OfType<LaunchDialog>().FirstOrDefault(form => form.Visible);
-                    if (dialog != null)
-                    {
-                        timer.Stop();
-                        act(dialog);
-                    }
-                };
-                timer.Start();
-                return show();
-            }
+                    timer.Stop();
+                    act(dialog);
+                }
+            };
+            timer.Start();
+            return timer;
         }
 
         static IEnumerable<T> Find<T>(Control parent) where T : Control
