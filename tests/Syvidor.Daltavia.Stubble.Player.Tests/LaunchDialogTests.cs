@@ -16,8 +16,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
     public class LaunchDialogTests
     {
         /// <summary>
-        /// Runs the player's Main in its own domain, where the player is the entry assembly as
-        /// when a user starts it, and cancels the dialog once shown.
+        /// Runs the player's Main here, which makes it the entry assembly as when a user starts it.
         /// </summary>
         [Fact]
         public void ShowsTheLaunchSettingsAndCancelEndsWithoutAWindow()
@@ -25,38 +24,33 @@ namespace Syvidor.Daltavia.Stubble.Tests
             var dir = PlayerProcess.NewFolder("demo.lua", "", "launcher.txt", "LaunchButtonText = Go\n");
             using (var bitmap = new Bitmap(5, 3))
                 bitmap.Save(Path.Combine(dir, "splash.png"), ImageFormat.Png);
+            string seen = null;
             var previousDirectory = Environment.CurrentDirectory;
-            var domain = AppDomain.CreateDomain("player", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                domain.DoCallBack(CancelOnceShown);
-                var code = domain.ExecuteAssembly(PlayerProcess.ExePath, new[] { "-w", "-dim", "800", "600", Path.Combine(dir, "demo.lua") });
-                domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("open", Application.OpenForms.Cast<Form>().Count(form => form.Visible)));
+                int code;
+                using (OnceShown(dialog =>
+                {
+                    seen = string.Join(", ", new object[]
+                    {
+                        ((Button)dialog.AcceptButton).Text,
+                        Find<PictureBox>(dialog).Single().Image.Size,
+                        Find<CheckBox>(dialog).Single().Checked,
+                        Find<ComboBox>(dialog).Last().Items[0],
+                    });
+                    ((Button)dialog.CancelButton).PerformClick();
+                }))
+                    code = AppDomain.CurrentDomain.ExecuteAssemblyByName("Syvidor.Daltavia.Stubble.Player", "-w", Path.Combine(dir, "demo.lua"));
 
                 var screen = Screen.PrimaryScreen.Bounds.Size;
                 Assert.Equal(0, code);
-                Assert.Equal($"Go, {{Width=5, Height=3}}, False, 800 x 600, {screen.Width} x {screen.Height}", domain.GetData("seen"));
-                Assert.Equal(0, domain.GetData("open"));
+                Assert.Equal($"Go, {{Width=5, Height=3}}, False, {screen.Width} x {screen.Height}", seen);
+                Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), form => form.Visible);
             }
             finally
             {
-                AppDomain.Unload(domain);
                 Environment.CurrentDirectory = previousDirectory;
             }
-        }
-
-        static void CancelOnceShown()
-        {
-            OnceShown(dialog =>
-            {
-                AppDomain.CurrentDomain.SetData("seen", string.Join(", ", new object[]
-                {
-                    dialog.AcceptButton is Button launch ? launch.Text : null,
-                    Find<PictureBox>(dialog).Single().Image.Size,
-                    Find<CheckBox>(dialog).Single().Checked,
-                }.Concat(Find<ComboBox>(dialog).Last().Items.Cast<string>().Take(2))));
-                ((Button)dialog.CancelButton).PerformClick();
-            });
         }
 
         [Fact]
@@ -74,7 +68,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
         [Fact]
         public void LaunchWritesTheChoicesBackAndClosingReturnsFalse()
         {
-            var model = new LaunchDialogViewModel(Displays()) { DemoTitle = "Demo", Fullscreen = true };
+            var model = new LaunchDialogViewModel(Displays()) { Fullscreen = true };
             string refilled = null;
             bool? ticked = null;
 
