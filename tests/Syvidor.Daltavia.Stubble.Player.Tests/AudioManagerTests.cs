@@ -15,21 +15,13 @@ namespace Syvidor.Daltavia.Stubble.Tests
     /// </summary>
     public class AudioManagerTests : IDisposable
     {
-        class ListLog : ILog
-        {
-            public readonly List<string> Errors = new List<string>();
-            public void Message(string msg) { }
-            public void Error(string msg) => Errors.Add(msg);
-            public void Debug(string msg) { }
-        }
-
-        readonly ListLog _log = new ListLog();
+        readonly List<string> _errors = new List<string>();
         readonly AudioManager _audio;
         readonly List<string> _files = new List<string>();
 
         public AudioManagerTests()
         {
-            _audio = new AudioManager(_log, IntPtr.Zero);
+            _audio = new AudioManager(new GenericLog(m => { }, _errors.Add, d => { }), IntPtr.Zero);
             _audio.Initialize();
         }
 
@@ -51,7 +43,9 @@ namespace Syvidor.Daltavia.Stubble.Tests
         /// A silent 8 kHz 16-bit stereo WAV; an odd-sized chunk before "fmt " needs the chunk walk
         /// and its pad byte.
         /// </summary>
-        string Wav(int frames)
+        string Wav(int frames) => Write(".wav", WavBytes(frames));
+
+        internal static byte[] WavBytes(int frames)
         {
             var stream = new MemoryStream();
             var w = new BinaryWriter(stream);
@@ -69,7 +63,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
             w.Write(Encoding.ASCII.GetBytes("data"));
             w.Write(frames * 4);
             w.Write(new byte[frames * 4]);
-            return Write(".wav", stream.ToArray());
+            return stream.ToArray();
         }
 
         [Fact]
@@ -91,7 +85,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
             _audio.IsPlaying = true;
             Thread.Sleep(10);
             Assert.True(_audio.StreamPositionInSeconds > held);
-            Assert.Empty(_log.Errors);
+            Assert.Empty(_errors);
         }
 
         [Fact]
@@ -113,7 +107,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
             var text = Write(".wav", Encoding.ASCII.GetBytes("no audio here"));
             Assert.False(_audio.LoadStream(text));
             Assert.False(_audio.IsStreamValid);
-            Assert.Contains(_log.Errors, e => e.Contains(text) && e.Contains("BASS_ERROR_FILEFORM"));
+            Assert.Contains(_errors, e => e.Contains(text) && e.Contains("BASS_ERROR_FILEFORM"));
         }
 
         [Fact]

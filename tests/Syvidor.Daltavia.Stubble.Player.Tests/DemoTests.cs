@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -135,18 +134,8 @@ function run_frame()
     print('moved ' .. tostring(moved >= 0.5 and moved < 0.6) .. ' end ' .. tostring(paused < 1) .. ' held ' .. tostring(paused == platform:get_time_s()))
     return false
 end");
-            // One second of silent 8 kHz 8-bit mono PCM.
-            using (var w = new BinaryWriter(File.Create(Path.Combine(dir, "music.wav"))))
-            {
-                w.Write(Encoding.ASCII.GetBytes("RIFF"));
-                w.Write(36 + 8000);
-                w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-                foreach (var value in new[] { 16, 0x10001, 8000, 8000, 0x80001 })
-                    w.Write(value);
-                w.Write(Encoding.ASCII.GetBytes("data"));
-                w.Write(8000);
-                w.Write(Enumerable.Repeat((byte)128, 8000).ToArray());
-            }
+            // One second of silent 8 kHz PCM.
+            File.WriteAllBytes(Path.Combine(dir, "music.wav"), AudioManagerTests.WavBytes(8000));
 
             var (exitCode, log) = PlayerProcess.Run(dir, "-s", "-w", "-dbg", "music.lua");
 

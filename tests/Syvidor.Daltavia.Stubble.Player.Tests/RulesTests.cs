@@ -19,13 +19,9 @@ namespace Syvidor.Daltavia.Stubble.Tests
     {
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-        class ListLog : ILog
-        {
-            public readonly List<string> Lines = new List<string>();
-            public void Message(string msg) => Lines.Add(msg);
-            public void Error(string msg) => Lines.Add("ERROR " + msg);
-            public void Debug(string msg) => Lines.Add("DEBUG " + msg);
-        }
+        readonly List<string> _errors = new List<string>();
+
+        ILog Log => new GenericLog(m => { }, _errors.Add, d => { });
 
         static object Field(object demo, string name) => typeof(Demo).GetField(name, Private).GetValue(demo);
 
@@ -100,8 +96,8 @@ namespace Syvidor.Daltavia.Stubble.Tests
             var form = new Form();
             form.Show();
             var player = DemoPlayer.Instance;
-            var manager = new ScriptManager(new ListLog());
-            player.Initialize(manager, new ListLog(), new FormsInputSource(form));
+            var manager = new ScriptManager(Log);
+            player.Initialize(manager, Log, new FormsInputSource(form));
             var keyDown = typeof(Demo).GetMethod("Form_KeyDown", Private);
             Action<Keys> press = keys => keyDown.Invoke(null, new object[] { new KeyEventArgs(keys), form });
             var demo = new Demo();
@@ -133,7 +129,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
         public void InputIsNormalisedToTheViewportAndKeysFollowTheWindow()
         {
             var form = new Form();
-            var platform = new PlatformUserData(new FormsInputSource(form), new AudioManager(new ListLog(), IntPtr.Zero), null);
+            var platform = new PlatformUserData(new FormsInputSource(form), new AudioManager(Log, IntPtr.Zero), null);
             platform.resolution = vec2.make(200, 100);
 
             typeof(Control).GetMethod("OnMouseMove", Private).Invoke(form, new object[] { new MouseEventArgs(MouseButtons.None, 0, 50, 25, 0) });
@@ -150,7 +146,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
         [Fact]
         public void ScriptManagerRunsQueuedActionsBeforeTheFrameAndReleasesThemAtShutdown()
         {
-            var manager = new ScriptManager(new ListLog());
+            var manager = new ScriptManager(Log);
             manager.PrepareToManageScriptState(new[] { "?.lua" }, null);
             manager.AcceptNewCode("frames = 0");
             Assert.False(manager.CallRunFrame());
@@ -169,13 +165,12 @@ namespace Syvidor.Daltavia.Stubble.Tests
         [Fact]
         public void ScriptErrorsCarryTheirContextAndSyntaxErrorsNone()
         {
-            var log = new ListLog();
-            var manager = new ScriptManager(log);
+            var manager = new ScriptManager(Log);
             manager.PrepareToManageScriptState(new[] { "?.lua" }, null);
 
             Assert.Throws<StubbleScriptException>(() => manager.AcceptNewCode("function ("));
             Assert.Null(manager.CurrentExecutionContext);
-            Assert.Contains("ERROR", log.Lines.Last());
+            Assert.Single(_errors);
 
             manager.AcceptNewCode("function run_frame()\n\tlocal t = nil\n\treturn t.x\nend");
             var error = Assert.Throws<StubbleScriptException>(() => manager.CallRunFrame());
