@@ -29,7 +29,9 @@ end");
                 bitmap.Save(Path.Combine(dir, "t.png"), ImageFormat.Png);
             }
 
-            var (exitCode, log) = PlayerProcess.Run(dir, "-s", "-w", "-dbg", "gl.lua");
+            // Without -dbg, as users start it: the log is the console, which may already be
+            // closed when the textures left at exit are finalized.
+            var (exitCode, log) = PlayerProcess.Run(dir, "-s", "-w", "gl.lua");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("linked true", log);

@@ -20,10 +20,10 @@ public class Shader {
 	/// <summary>
 	/// The finalizer thread has no GL context current, so deletion is handed to
 	/// RequestPreFrameExecution. The handles are reported as leaks only when that request returns
-	/// false.
+	/// false, and not once the process is ending, when the log may already be closed.
 	/// </summary>
 	~Shader() {
-		if(WouldLeak && !Syvidor.Daltavia.Stubble.DemoPlayer.Instance.RequestPreFrameExecution(discard)) {
+		if(WouldLeak && !Environment.HasShutdownStarted && !Syvidor.Daltavia.Stubble.DemoPlayer.Instance.RequestPreFrameExecution(discard)) {
 			Syvidor.Daltavia.Stubble.DemoPlayer.Instance.Log?.Error(string.Format("Detected leaks while collecting instance of type {0}:", GetType()));
 			OpenGL.GL.ReportAsLeakIfAvailable(OpenGL.ObjectType.Shader, VertexShader);
 			OpenGL.GL.ReportAsLeakIfAvailable(OpenGL.ObjectType.Shader, FragmentShader);
@@ -211,7 +211,7 @@ public class Texture {
 	private bool WouldLeak { get { return TextureId != 0; } }
 
 	~Texture() {
-		if(WouldLeak && !Syvidor.Daltavia.Stubble.DemoPlayer.Instance.RequestPreFrameExecution(discard)) {
+		if(WouldLeak && !Environment.HasShutdownStarted && !Syvidor.Daltavia.Stubble.DemoPlayer.Instance.RequestPreFrameExecution(discard)) {
 			Syvidor.Daltavia.Stubble.DemoPlayer.Instance.Log?.Error(string.Format("Detected leaks while collecting instance of type {0}:", GetType()));
 			OpenGL.GL.ReportAsLeakIfAvailable(OpenGL.ObjectType.Texture, TextureId);
 		}
