@@ -235,10 +235,11 @@ namespace Syvidor.Daltavia.Stubble
                 {
                     int x, y;
                     // Both values after "-dim" must parse as integers, otherwise the option is
-                    // ignored.
+                    // ignored. Parsed values are skipped, so they are never taken as the input file.
                     if ((i + 2) < args.Length && int.TryParse(args[i + 1], out x) && int.TryParse(args[i + 2], out y))
                     {
                         _customRenderSize = new Size(x, y);
+                        i += 2;
                     }
                 }
                 else if (arg == "-dbg")
@@ -494,9 +495,10 @@ namespace Syvidor.Daltavia.Stubble
                 TopMost = choice.IsFullscreen,
             };
 
-            if (AplicationIcon != null)
+            var icon = AplicationIcon;
+            if (icon != null)
             {
-                form.Icon = AplicationIcon;
+                form.Icon = icon;
                 form.ShowIcon = true;
             }
             form.KeyDown += (s, e) => Form_KeyDown(e, form);
@@ -670,6 +672,7 @@ namespace Syvidor.Daltavia.Stubble
             {
                 var fullscreen = !System.Diagnostics.Debugger.IsAttached && (!_runWindowed ?? true);
 
+                viewModel.SplashStream?.Dispose();
                 var display = viewModel.AllDisplays.First();
                 var displayInfo = display.DisplayInfo;
                 choice = new SettingsChoice(display.Resolutions.First(), displayInfo, fullscreen);

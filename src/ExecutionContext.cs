@@ -49,9 +49,10 @@ namespace Syvidor.Daltavia.Stubble
 
             // When ToLine is before FromLine, for example -1 for undefined, only the start line is
             // shown.
+            // An end line beyond the source is cut to its last line.
             var linesToTake = 1;
             if (_location.ToLine >= _location.FromLine)
-                linesToTake = _location.ToLine - _location.FromLine + 1;
+                linesToTake = Math.Min(_location.ToLine, _code.Lines.Length - 1) - _location.FromLine + 1;
 
             var result = _code.Lines.Skip(_location.FromLine).Take(linesToTake)
                 .Aggregate(string.Empty, (l, r) => l + r.TrimEnd('\r') + Environment.NewLine);
@@ -59,8 +60,9 @@ namespace Syvidor.Daltavia.Stubble
             if (!result.EndsWith(Environment.NewLine))
                 result += Environment.NewLine;
 
-            // Figure out how many tabs has the last line we took.
-            var tabsCount = GetNumberOfTabs(_code.Lines[_location.FromLine + linesToTake - 1].Substring(0, _location.FromChar));
+            // Figure out how many tabs has the last line we took, up to the start column or its end.
+            var lastLine = _code.Lines[_location.FromLine + linesToTake - 1];
+            var tabsCount = GetNumberOfTabs(lastLine.Substring(0, Math.Min(_location.FromChar, lastLine.Length)));
 
             // Tabs are copied as tabs, so the caret stays aligned however tabs are expanded.
             // Example: "\t\tx = 1" with FromChar 3 gives two tabs and one space.

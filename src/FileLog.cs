@@ -15,9 +15,8 @@ namespace Syvidor.Daltavia.Stubble
 
         public FileLog(string path)
         {
-            // OpenWrite does not truncate the file, so a shorter log leaves the old bytes after
-            // it.
-            _stream = System.IO.File.OpenWrite(path);
+            // Create truncates an existing file, so no bytes of an older log remain.
+            _stream = System.IO.File.Create(path);
             _writer = new StreamWriter(_stream);
         }
 

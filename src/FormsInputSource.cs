@@ -25,12 +25,12 @@ namespace Syvidor.Daltavia.Stubble
 
             // register events.
             focusedControl.MouseMove += FocusedControl_MouseMove;
-            // Click, double-click, down and up all store e.Button, so MouseButtons holds the
-            // button of the latest of these events.
+            // Click, double-click and down store e.Button, so MouseButtons holds the button of
+            // the latest of these events; up, which comes after the clicks, clears it.
             focusedControl.MouseClick += FocusedControl_MouseButtonChanged;
             focusedControl.MouseDoubleClick += FocusedControl_MouseButtonChanged;
             focusedControl.MouseDown += FocusedControl_MouseButtonChanged;
-            focusedControl.MouseUp += FocusedControl_MouseButtonChanged;
+            focusedControl.MouseUp += FocusedControl_MouseUp;
 
             focusedControl.KeyDown += FocusedControl_KeyDown;
             focusedControl.KeyUp += FocusedControl_KeyUp;
@@ -66,6 +66,11 @@ namespace Syvidor.Daltavia.Stubble
         void FocusedControl_MouseButtonChanged(object sender, MouseEventArgs e)
         {
             MouseButtons = e.Button;
+        }
+
+        void FocusedControl_MouseUp(object sender, MouseEventArgs e)
+        {
+            MouseButtons &= ~e.Button;
         }
 
         void FocusedControl_KeyUp(object sender, KeyEventArgs e)

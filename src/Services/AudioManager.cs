@@ -20,7 +20,7 @@ namespace Syvidor.Daltavia.Stubble.Services
         private float _originalSampleRate;
         /// <summary>
         /// Passed to BASS_ChannelPlay: true plays from the start, false resumes. Stop sets it, and
-        /// pause and end of stream clear it.
+        /// pause, end of stream and a position applied at load clear it.
         /// </summary>
         bool _restart = true;
         private double _streamPositionCache;
@@ -122,18 +122,21 @@ namespace Syvidor.Daltavia.Stubble.Services
             if (_streamHandle != 0)
             {
                 _originalSampleRate = SampleRate;
-                // A position stored while no stream was loaded is applied now; a stored 0 means
-                // play from the start.
+                // The length is needed first, since a position at or past it only marks the end.
+                UpdateStreamLength();
+                // A position stored while no stream was loaded is applied now, and playback
+                // resumes there; a stored 0 means play from the start.
                 if (_streamPositionCache == 0)
                     _restart = true;
                 else
+                {
                     StreamPositionInSeconds = _streamPositionCache;
+                    _restart = false;
+                }
 
                 _endOfStreamSyncProc = OnEndOfStream;
 
                 Bass.BASS_ChannelSetSync(_streamHandle, BASSSync.BASS_SYNC_END, 0, _endOfStreamSyncProc, IntPtr.Zero);
-
-                UpdateStreamLength();
             }
             else
             {
@@ -144,7 +147,8 @@ namespace Syvidor.Daltavia.Stubble.Services
 
         public void UnloadStream()
         {
-            if (IsStreamValid)
+            var wasLoaded = IsStreamValid;
+            if (wasLoaded)
                 Stop();
 
             // The stream must be freed before the pinned buffer it reads from is released.
@@ -153,7 +157,9 @@ namespace Syvidor.Daltavia.Stubble.Services
             if (_streamGcHandle.IsAllocated)
                 _streamGcHandle.Free();
             HasReachedEndOfStream = false;
-            StreamPositionInSeconds = 0;
+            // A position stored while no stream was loaded is kept for the next stream.
+            if (wasLoaded)
+                StreamPositionInSeconds = 0;
             StreamLength = 0;
         }
 

@@ -131,6 +131,18 @@ namespace Syvidor.Daltavia.Stubble.Tests
         }
 
         [Fact]
+        public void APositionSetBeforeLoadingIsWherePlaybackStarts()
+        {
+            _audio.StreamPositionInSeconds = 0.25;
+            _audio.LoadStream(Wav(4000));
+            Assert.False(_audio.HasReachedEndOfStream);
+            Assert.Equal(0.25, _audio.StreamPositionInSeconds);
+
+            _audio.Play();
+            Assert.True(_audio.StreamPositionInSeconds >= 0.25);
+        }
+
+        [Fact]
         public void TempoFiftyHalvesTheRate()
         {
             _audio.LoadStream(Wav(4000));

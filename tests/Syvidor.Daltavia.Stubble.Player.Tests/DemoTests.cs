@@ -151,7 +151,8 @@ end");
 stubble = { load_resource_and_render_loader = function() return false end }
 function run_frame()
     print('hi')
-    local x = nil; x.y = 1
+    local x = {}; x.y(1,
+2)
     return true
 end");
 
@@ -159,9 +160,10 @@ end");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("hi", log);
-            Assert.Contains("attempt to index a nil value", log);
+            // The call spans two lines, and the second is shorter than the first's start column.
+            Assert.Contains("attempt to call a nil value", log);
             Assert.Contains("Callstack:", log);
-            Assert.Contains("    local x = nil; x.y = 1", log);
+            Assert.Contains("    local x = {}; x.y(1,", log);
             Assert.Contains("^", log.Substring(log.IndexOf("Code:")));
             Assert.Contains("Good bye!", log);
         }
@@ -175,7 +177,8 @@ end");
             foreach (var standIn in new[] { "libwin32.so", "Syvidor.Daltavia.Stubble.Player.exe.config" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, standIn), Path.Combine(dir, standIn));
 
-            var (exitCode, log) = PlayerProcess.RunExe(exe, dir, "-s", "-w", "-dbg");
+            // "-dim W H" ends the command line, so no value is taken as the input file.
+            var (exitCode, log) = PlayerProcess.RunExe(exe, dir, "-s", "-w", "-dbg", "-dim", "640", "360");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("default script", log);

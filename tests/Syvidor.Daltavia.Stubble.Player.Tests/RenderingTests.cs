@@ -39,6 +39,15 @@ end");
             // GL_INVALID_VALUE from glClear arrives through the debug callback.
             Assert.Matches(@"High> Api/Error/\d+ - .*glClear", log);
             Assert.Matches(@"ShaderCompilationException: .*undefined_thing", log);
+
+            // A pair that compiles but does not link leaves no GL names to delete or report again.
+            dir = PlayerProcess.NewFolder("link.lua", @"
+stubble = { load_resource_and_render_loader = function() return false end }
+function run_frame() Shader.make('void f() {}', 'void main() { gl_FragColor = vec4(1.0); }') end");
+            (exitCode, log) = PlayerProcess.Run(dir, "-s", "-w", "link.lua");
+
+            Assert.Contains("error while linking program", log);
+            Assert.DoesNotContain("Leaked", log);
         }
     }
 }

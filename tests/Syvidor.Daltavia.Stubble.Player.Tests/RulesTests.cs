@@ -141,6 +141,9 @@ namespace Syvidor.Daltavia.Stubble.Tests
             Assert.False(platform.input.is_left_mouse_down);
             Assert.True(platform.input.is_key_down(Platform.Windows.LuaKeys.A));
             Assert.True(platform.input.is_key_up(Platform.Windows.LuaKeys.B));
+
+            typeof(Control).GetMethod("OnMouseUp", Private).Invoke(form, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 50, 25, 0) });
+            Assert.False(platform.input.is_right_mouse_down);
         }
 
         [Fact]
@@ -209,6 +212,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
 
             Assert.Equal("\t\tx = 1" + Environment.NewLine + "\t\t ^     ^", new ExecutionContext(new SourceLocation(code.Name, 2, 2, 3, 10), code, null).MarkedSource);
             Assert.Equal("local a = 1" + Environment.NewLine + "^^", new ExecutionContext(new SourceLocation(code.Name, 1, 1, 0, 1), code, null).MarkedSource);
+            Assert.Equal("\t\tx = 1" + Environment.NewLine + "\t\t ^^", new ExecutionContext(new SourceLocation(code.Name, 2, 9, 3, 4), code, null).MarkedSource);
             var outside = new ExecutionContext(new SourceLocation(code.Name, 9), code, null);
             Assert.Null(outside.MarkedSource);
             Assert.Equal($"Location: {code.Name}(9){Environment.NewLine}", outside.ToString());
@@ -239,6 +243,7 @@ namespace Syvidor.Daltavia.Stubble.Tests
         public void LogsWriteEachLevel()
         {
             var file = Path.GetTempFileName();
+            File.WriteAllText(file, "an older and longer log" + Environment.NewLine + "with more lines" + Environment.NewLine + "than the new one");
             var fileLog = new FileLog(file);
             fileLog.Message("m");
             fileLog.Error("e");

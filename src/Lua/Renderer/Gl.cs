@@ -85,8 +85,8 @@ public class Shader {
 
 	/// <summary>
 	/// On success both shaders stay attached and stored in the fields, and discard releases them
-	/// later. On a link failure the log is read first, then everything is detached and deleted, so
-	/// every handle refers to a deleted object.
+	/// later. On a link failure the log is read first, then everything is detached and deleted, and
+	/// every handle is zeroed, so the finalizer does not delete or report those names again.
 	/// </summary>
 	private void makeProgram( string vshsrc, string fshsrc ) {
 		
@@ -111,6 +111,7 @@ public class Shader {
 			OpenGL.GL.DeleteProgram( Program );
 			OpenGL.GL.DeleteShader( VertexShader );
 			OpenGL.GL.DeleteShader( FragmentShader );
+			Program = VertexShader = FragmentShader = 0;
 			throw new InvalidOperationException( "error while linking program:\n" + infolog );
 		}
 	}
@@ -329,8 +330,9 @@ public class Texture {
 				var rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
 				// LockBits converts any source format to 32bpp ARGB, matching the Bgra upload in
 				// makeTexture.
-				var pointer = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb).Scan0;
-				ret.TextureId = ret.makeTexture(bitmap.Width, bitmap.Height, pointer);
+				var bits = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+				ret.TextureId = ret.makeTexture(bitmap.Width, bitmap.Height, bits.Scan0);
+				bitmap.UnlockBits(bits);
 				ret.width = bitmap.Width;
 				ret.height = bitmap.Height;
 			}
