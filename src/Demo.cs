@@ -350,7 +350,7 @@ namespace Syvidor.Daltavia.Stubble
             {
                 // Files are written next to the archive. ExtractToDirectory throws if a target
                 // file already exists, and that failure is only logged.
-                ZipFile.ExtractToDirectory(_archivePath, System.IO.Path.GetDirectoryName(_archivePath));
+                ZipFile.ExtractToDirectory(_archivePath, System.IO.Path.GetDirectoryName(Path.GetFullPath(_archivePath)));
                 MessageBox.Show("Data extraction successful!", "Stubble");
             }
             catch (Exception ex)

@@ -203,8 +203,9 @@ end");
             try
             {
                 closer.Start();
+                // A bare name is beside the current directory.
                 using (var demo = new Demo())
-                    Assert.False(demo.Init(new[] { "-dump", archive }));
+                    Assert.False(demo.Init(new[] { "-dump", "demo.dat" }));
                 Assert.Equal("-- data", File.ReadAllText(Path.Combine(dir, "stubble_dump.lua")));
                 Assert.Equal(1, shownBoxes);
 
