@@ -75,7 +75,7 @@ namespace Syvidor.Daltavia.Stubble
             }
         }
 
-        private Icon AplicationIcon
+        private Icon ApplicationIcon
         {
             get
             {
@@ -339,8 +339,8 @@ namespace Syvidor.Daltavia.Stubble
         {
             // Moonsharp does not allow us to get the originating path for a Lua call
             // so we have to switch to the script folder before running Moonsharp.
-            var streamerDirectory = Path.GetDirectoryName(Path.GetFullPath(_scriptPath));
-            Directory.SetCurrentDirectory(streamerDirectory);
+            var scriptDirectory = Path.GetDirectoryName(Path.GetFullPath(_scriptPath));
+            Directory.SetCurrentDirectory(scriptDirectory);
         }
 
 
@@ -495,7 +495,7 @@ namespace Syvidor.Daltavia.Stubble
                 TopMost = choice.IsFullscreen,
             };
 
-            var icon = AplicationIcon;
+            var icon = ApplicationIcon;
             if (icon != null)
             {
                 form.Icon = icon;
@@ -653,7 +653,7 @@ namespace Syvidor.Daltavia.Stubble
                 DemoTitle = DemoTitle,
                 Fullscreen = !_runWindowed ?? true,
                 SplashStream = GetSplashStreamOrDefault(),
-                ApplicationIcon = AplicationIcon,
+                ApplicationIcon = ApplicationIcon,
             };
 
             var launcherSettings = GetLauncherSettings();
