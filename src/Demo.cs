@@ -394,7 +394,7 @@ namespace Syvidor.Daltavia.Stubble
                         // Every callback is bracketed by StartRendering and EndRendering, and
                         // DoEvents pumps window messages so key presses and closing are seen
                         // inside the loop.
-                        Player.StartRendering((int)demoForm.ClientSize.Width, (int)demoForm.ClientSize.Height,true);
+                        Player.StartRendering(demoForm.ClientSize.Width, demoForm.ClientSize.Height,true);
 
                         keepLaunching = renderer();
 
@@ -518,8 +518,7 @@ namespace Syvidor.Daltavia.Stubble
         /// </summary>
         private static void Form_KeyDown(KeyEventArgs e, Form form)
         {
-            var keyCode = e.KeyCode;
-            if (keyCode == Keys.Escape)
+            if (e.KeyCode == Keys.Escape)
             {
                 form.Close();
             }
@@ -780,8 +779,7 @@ namespace Syvidor.Daltavia.Stubble
                 }
                 catch
                 {
-                    var now = DateTime.Now;
-                    return now.Year.ToString();
+                    return DateTime.Now.Year.ToString();
                 }
             }
         }

@@ -260,20 +260,14 @@ namespace Syvidor.Daltavia.Stubble.Services
         {
             var result = 0f;
             if (!Bass.BASS_ChannelGetAttribute(_streamHandle, attribute, ref result))
-            {
-                var error = Bass.BASS_ErrorGetCode();
-                Error("Could not get attribute {0}: {1}", attribute, error);
-            }
+                Error("Could not get attribute {0}: {1}", attribute, Bass.BASS_ErrorGetCode());
             return result;
         }
         
         private void SetChannelAttribute(BASSAttribute attribute, float value)
         {
             if (!Bass.BASS_ChannelSetAttribute(_streamHandle, attribute, value))
-            {
-                var error = Bass.BASS_ErrorGetCode();
-                Error("Could not set attribute {0}: {1}", attribute, error);
-            }
+                Error("Could not set attribute {0}: {1}", attribute, Bass.BASS_ErrorGetCode());
         }
         
         private void Error(string format, params object[] args) => _log.Error(string.Format(format, args));

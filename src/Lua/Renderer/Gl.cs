@@ -38,9 +38,8 @@ public class Shader {
 	private static uint makeShader( OpenGL.ShaderType ty, string src ) {
 		
 		uint shd = OpenGL.GL.CreateShader( ty );
-		string[] src2 = new string[] { src };
 		
-		OpenGL.GL.ShaderSource( shd, 1, src2, 0 );
+		OpenGL.GL.ShaderSource( shd, 1, new[] { src }, 0 );
 		OpenGL.GL.CompileShader( shd );
 		
 		uint[] res = new uint[1];
