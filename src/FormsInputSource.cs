@@ -21,7 +21,7 @@ namespace Syvidor.Daltavia.Stubble
 
         public FormsInputSource(Control focusedControl)
         {
-            System.Array.Clear(_keyStates, 0, 256);
+            System.Array.Clear(_keyStates, 0, _keyStates.Length);
 
             // register events.
             focusedControl.MouseMove += FocusedControl_MouseMove;
