@@ -84,8 +84,8 @@ public class Shader {
 
 	/// <summary>
 	/// On success both shaders stay attached and stored in the fields, and discard releases them
-	/// later. On a link failure the log is read first, then everything is detached and deleted, and
-	/// every handle is zeroed, so the finalizer does not delete or report those names again.
+	/// later. On a link failure the log is read first, then discard detaches, deletes and zeroes
+	/// everything, so the finalizer does not delete or report those names again.
 	/// </summary>
 	private void makeProgram( string vshsrc, string fshsrc ) {
 		
@@ -105,12 +105,7 @@ public class Shader {
 
 		if( res[0] == 0 ) {
 			var infolog = GetProgramInfolog(Program);
-			OpenGL.GL.DetachShader( Program, VertexShader );
-			OpenGL.GL.DetachShader( Program, FragmentShader );
-			OpenGL.GL.DeleteProgram( Program );
-			OpenGL.GL.DeleteShader( VertexShader );
-			OpenGL.GL.DeleteShader( FragmentShader );
-			Program = VertexShader = FragmentShader = 0;
+			discard();
 			throw new InvalidOperationException( "error while linking program:\n" + infolog );
 		}
 	}
